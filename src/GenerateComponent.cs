@@ -35,7 +35,7 @@ namespace PlanFinderGH.Components
 {
     public class GenerateComponent : GH_Component
     {
-        private const string GenerateEndpoint = "https://generate-service.example/deploystage/myresource/";
+        private static readonly string GenerateEndpoint = Environment.GetEnvironmentVariable("GENERATE_ENDPOINT") ?? "https://generate-service.example/deploystage/myresource/";
         private static readonly Country[] SupportedCountries =
         {
             Country.Netherlands,
