@@ -49,7 +49,7 @@ namespace Grasshopper.Kernel
                 branch.Add(null);
             }
 
-            branch[index] = data as IGH_Goo ?? Cast(data);
+            branch[index] = data == null ? null : data as IGH_Goo ?? Cast(data);
         }
 
         protected abstract IGH_Goo Cast(object data);
