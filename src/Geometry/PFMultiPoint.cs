@@ -161,7 +161,7 @@ namespace Geometry
             return Geo.Distance(ClosestOutlinePoint(point), point);
         }
 
-        private bool Contains(Point2D point)
+        public bool Contains(Point2D point)
         {
             var inside = false;
             foreach (var line in ExplodeToLines())

@@ -1,3 +1,4 @@
+using Geometry;
 using Geometry.Float;
 using System;
 using System.Collections.Generic;
@@ -28,22 +29,17 @@ namespace Planning
             Facades = Facades.Select(f => Clean(f, false)).ToList();
         }
 
-        internal static double Distance(Point2D a, Point2D b)
-        {
-            return Math.Sqrt((a.X - b.X) * (a.X - b.X) + (a.Y - b.Y) * (a.Y - b.Y));
-        }
-
         private static List<Point2D> Clean(List<Point2D> points, bool closed)
         {
             var result = new List<Point2D>();
             foreach (var p in points)
             {
-                if (result.Count == 0 || Distance(result[result.Count - 1], p) > Tolerance)
+                if (result.Count == 0 || Geo.Distance(result[result.Count - 1], p) > Tolerance)
                 {
                     result.Add(p);
                 }
             }
-            while (closed && result.Count > 1 && Distance(result[0], result[result.Count - 1]) <= Tolerance)
+            while (closed && result.Count > 1 && Geo.Distance(result[0], result[result.Count - 1]) <= Tolerance)
             {
                 result.RemoveAt(result.Count - 1);
             }
@@ -59,7 +55,7 @@ namespace Planning
                     var a = result[(i + n - 1) % n];
                     var b = result[i];
                     var c = result[(i + 1) % n];
-                    var length = Distance(a, c);
+                    var length = Geo.Distance(a, c);
                     var offset = Math.Abs((c.X - a.X) * (b.Y - a.Y) - (c.Y - a.Y) * (b.X - a.X)) / length;
                     if (length > Tolerance && offset <= Tolerance)
                     {

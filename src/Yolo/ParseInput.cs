@@ -97,8 +97,8 @@ namespace Yolo
                 for (var j = 0; j + 1 < ys.Count; j++)
                 {
                     var centre = new Point2D((xs[i] + xs[i + 1]) / 2.0, (ys[j] + ys[j + 1]) / 2.0);
-                    var count = rooms.Count(r => Inside(centre, r));
-                    if (count > 1 || (count == 1 && !Inside(centre, boundary)))
+                    var count = rooms.Count(r => r.Contains(centre));
+                    if (count > 1 || (count == 1 && !boundary.Contains(centre)))
                     {
                         return false;
                     }
@@ -106,22 +106,6 @@ namespace Yolo
             }
 
             return true;
-        }
-
-        private static bool Inside(Point2D point, PFPolygon polygon)
-        {
-            var inside = false;
-            foreach (var line in polygon.ExplodeToLines())
-            {
-                var a = line.Start();
-                var b = line.End();
-                if ((a.Y > point.Y) != (b.Y > point.Y) && point.X < a.X + (point.Y - a.Y) * (b.X - a.X) / (b.Y - a.Y))
-                {
-                    inside = !inside;
-                }
-            }
-
-            return inside;
         }
     }
 }

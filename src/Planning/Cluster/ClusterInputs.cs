@@ -1,3 +1,4 @@
+using Geometry;
 using Geometry.Float;
 using System;
 using System.Collections.Generic;
@@ -66,7 +67,7 @@ namespace Planning.Cluster
 
         private static bool Close(Point2D a, Point2D b)
         {
-            return InputGeometryFloat.Distance(a, b) <= Tolerance;
+            return Geo.Distance(a, b) <= Tolerance;
         }
 
         private static bool SameCycle(List<Point2D> a, List<Point2D> b)
