@@ -273,7 +273,7 @@ namespace Tests
             var result = (Planning.Result)Call("TransformAndRotateResult", Generate(root), edge.Data, member);
             var outline = new PFPolygon(turned.ToPolyline().Skip(1).Select(p => new IntPoint((long)Math.Round(p.X * 1000), (long)Math.Round(p.Y * 1000))));
             Assert.NotEmpty(result.Plans);
-            Assert.All(result.Plans.SelectMany(p => p.Rooms).SelectMany(r => r.Boundary.Points), p => Assert.True(outline.Contains(p) || Geo.Distance(outline.ClosestOutlinePoint(p.ToPoint2D()), p.ToPoint2D()) <= 2, p.X + "," + p.Y));
+            Assert.All(result.Plans.SelectMany(p => p.Rooms).SelectMany(r => r.Boundary.Points), p => Assert.True(outline.Contains(p.ToPoint2D()) || Geo.Distance(outline.ClosestOutlinePoint(p.ToPoint2D()), p.ToPoint2D()) <= 2, p.X + "," + p.Y));
             Assert.InRange(result.Plans[0].Rooms.Sum(r => r.Boundary.Area()) / outline.Area(), 0.99, 1.01);
         }
 

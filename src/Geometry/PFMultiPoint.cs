@@ -140,11 +140,6 @@ namespace Geometry
             }));
         }
 
-        public bool Contains(IntPoint point)
-        {
-            return OnOutline(point) || Contains(point.ToPoint2D());
-        }
-
         public bool OnOutline(IntPoint point)
         {
             return DistanceToOutline(point.ToPoint2D()) <= 1;
