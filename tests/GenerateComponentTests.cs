@@ -49,7 +49,7 @@ namespace Tests
         private static readonly double[] Rectangle = { 0, 0, 12, 0, 12, 6, 0, 6, 0, 0 };
         private static readonly double[] LShape = { 0, 0, 12, 0, 12, 9, 4, 9, 4, 6, 0, 6, 0, 0 };
 
-        private static PolylineCurve Curve(params double[] xy)
+        internal static PolylineCurve Curve(params double[] xy)
         {
             return new PolylineCurve(Enumerable.Range(0, xy.Length / 2).Select(i => new Point3d(xy[2 * i], xy[2 * i + 1], 0)));
         }

@@ -23,11 +23,6 @@ namespace Tests
             return new PFPolygon(new[] { new IntPoint(x0, y0), new IntPoint(x1, y0), new IntPoint(x1, y1), new IntPoint(x0, y1) });
         }
 
-        private static PolylineCurve Curve(params double[] xy)
-        {
-            return new PolylineCurve(Enumerable.Range(0, xy.Length / 2).Select(i => new Point3d(xy[2 * i], xy[2 * i + 1], 0)));
-        }
-
         [Fact]
         public void GeometryTurnsCounterClockwiseReflectsFirstAndKeepsOnlyInteriorLines()
         {
@@ -56,10 +51,10 @@ namespace Tests
             var facade = new LineCurve(new Point3d(0, 0, 0), new Point3d(4, 0, 0));
             InputUser User(Curve boundary, params Curve[] facades) => new InputUser(false, UnitSystem.Meters) { Boundary = boundary, Facades = facades.ToList() };
             Assert.False(User(new ArcCurve(new Circle(2)), facade).ValidateBoundary(false, true).Item1);
-            var bowTie = User(Curve(0, 0, 4, 0, 0, 4, 4, 4, 0, 0), facade);
+            var bowTie = User(GenerateComponentTests.Curve(0, 0, 4, 0, 0, 4, 4, 4, 0, 0), facade);
             Assert.False(bowTie.ValidateBoundary(false, true).Item1);
             Assert.True(bowTie.ValidateBoundary(true, true).Item1);
-            Assert.False(User(Curve(0, 0, 4, 0, 4, 4, 0, 4, 0, 0)).ValidateBoundary(false, true).Item1);
+            Assert.False(User(GenerateComponentTests.Curve(0, 0, 4, 0, 4, 4, 0, 4, 0, 0)).ValidateBoundary(false, true).Item1);
 
             var parser = new ParseInput(Rectangle(0, 0, 4000, 4000), new[] { new PFPolyline(new[] { new IntPoint(2000, 0), new IntPoint(2000, 4000) }) },
                 new List<PFPolyline> { new PFPolyline(new[] { new IntPoint(0, 0), new IntPoint(4000, 0) }) }, new IntPoint(1000, 0));
