@@ -1202,20 +1202,19 @@ namespace PlanFinderGH.Components
             {
                 var generateTotal = new Planning.Generate.Input.Total(input);
                 var json = IO.Serialize(generateTotal, true);
-                var feedMemoryJson = "";
                 using var content = new StringContent(json, Encoding.UTF8, "application/json");
 
                 using var response = await GenerateHttpClient.PostAsync(GenerateEndpoint, content).ConfigureAwait(false);
-                feedMemoryJson = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
+                var responseJson = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
 
                 if (!response.IsSuccessStatusCode)
                 {
                     // A non-success status with a body surfaces the raw body as feedback; only an
                     // empty body falls back to status code and reason.
-                    return GenerateFailure(string.IsNullOrWhiteSpace(feedMemoryJson) ? $"Generation request failed: {(int)response.StatusCode} {response.ReasonPhrase}" : feedMemoryJson);
+                    return GenerateFailure(string.IsNullOrWhiteSpace(responseJson) ? $"Generation request failed: {(int)response.StatusCode} {response.ReasonPhrase}" : responseJson);
                 }
                 var ok = false;
-                var output = IO.SafeDeserialize<Planning.Generate.Output.Output>(feedMemoryJson, true, ref ok);
+                var output = IO.SafeDeserialize<Planning.Generate.Output.Output>(responseJson, true, ref ok);
                 if (output == null || !ok)
                 {
                     return GenerateFailure("Could not parse response from generation service.");
