@@ -85,8 +85,8 @@ namespace PlanFinderGH.Components
                 string feedback,
                 Planning.Generate.Input.Input generateInput,
                 Planning.InputGeometryFloat inputGeometryFloat,
-                int clusterPreferenceA,
-                int clusterPreferenceB,
+                int clusterProgramKey,
+                int clusterCountryKey,
                 RhinoUtils.Conversion conversion,
                 double rotateBackAngle,
                 ClipperLib.IntPoint rotateBackAnchor)
@@ -95,8 +95,8 @@ namespace PlanFinderGH.Components
                 Feedback = feedback;
                 GenerateInput = generateInput;
                 InputGeometryFloat = inputGeometryFloat;
-                ClusterPreferenceA = clusterPreferenceA;
-                ClusterPreferenceB = clusterPreferenceB;
+                ClusterProgramKey = clusterProgramKey;
+                ClusterCountryKey = clusterCountryKey;
                 Conversion = conversion;
                 RotateBackAngle = rotateBackAngle;
                 RotateBackAnchor = rotateBackAnchor;
@@ -106,8 +106,8 @@ namespace PlanFinderGH.Components
             public string Feedback { get; }
             public Planning.Generate.Input.Input GenerateInput { get; }
             public Planning.InputGeometryFloat InputGeometryFloat { get; }
-            public int ClusterPreferenceA { get; }
-            public int ClusterPreferenceB { get; }
+            public int ClusterProgramKey { get; }
+            public int ClusterCountryKey { get; }
             public RhinoUtils.Conversion Conversion { get; }
             public double RotateBackAngle { get; }
             public ClipperLib.IntPoint RotateBackAnchor { get; }
@@ -121,13 +121,13 @@ namespace PlanFinderGH.Components
             public static BranchGenerationInput Valid(
                 Planning.Generate.Input.Input generateInput,
                 Planning.InputGeometryFloat inputGeometryFloat,
-                int clusterPreferenceA,
-                int clusterPreferenceB,
+                int clusterProgramKey,
+                int clusterCountryKey,
                 RhinoUtils.Conversion conversion,
                 double rotateBackAngle,
                 ClipperLib.IntPoint rotateBackAnchor)
             {
-                return new BranchGenerationInput(true, "Successful", generateInput, inputGeometryFloat, clusterPreferenceA, clusterPreferenceB, conversion, rotateBackAngle, rotateBackAnchor);
+                return new BranchGenerationInput(true, "Successful", generateInput, inputGeometryFloat, clusterProgramKey, clusterCountryKey, conversion, rotateBackAngle, rotateBackAnchor);
             }
         }
 
@@ -264,8 +264,8 @@ namespace PlanFinderGH.Components
                         meterbox,
                         out var generateInput,
                         out var inputGeometryFloat,
-                        out var clusterPreferenceA,
-                        out var clusterPreferenceB,
+                        out var clusterProgramKey,
+                        out var clusterCountryKey,
                         out var conversion,
                         out var rotateBackAngle,
                         out var rotateBackAnchor,
@@ -276,8 +276,8 @@ namespace PlanFinderGH.Components
                         ? BranchGenerationInput.Valid(
                             generateInput,
                             inputGeometryFloat,
-                            clusterPreferenceA,
-                            clusterPreferenceB,
+                            clusterProgramKey,
+                            clusterCountryKey,
                             conversion,
                             rotateBackAngle,
                             rotateBackAnchor)
@@ -564,8 +564,8 @@ namespace PlanFinderGH.Components
             int meterbox,
             out Planning.Generate.Input.Input generateInput,
             out Planning.InputGeometryFloat inputGeometryFloat,
-            out int clusterPreferenceA,
-            out int clusterPreferenceB,
+            out int clusterProgramKey,
+            out int clusterCountryKey,
             out RhinoUtils.Conversion conversion,
             out double rotateBackAngle,
             out ClipperLib.IntPoint rotateBackAnchor,
@@ -573,8 +573,8 @@ namespace PlanFinderGH.Components
         {
             generateInput = null;
             inputGeometryFloat = null;
-            clusterPreferenceA = 0;
-            clusterPreferenceB = 0;
+            clusterProgramKey = 0;
+            clusterCountryKey = 0;
             conversion = null;
             rotateBackAngle = 0;
             rotateBackAnchor = Geometry.Geo.origin;
@@ -701,8 +701,8 @@ namespace PlanFinderGH.Components
 
             // Two branches can only share a cluster when their resolved program (after prediction
             // and capping) and their country are identical.
-            clusterPreferenceA = PackProgramForCluster(program);
-            clusterPreferenceB = (int)country;
+            clusterProgramKey = PackProgramForCluster(program);
+            clusterCountryKey = (int)country;
             rotateBackAngle = -axisAlignmentRotation;
             // The anchor is the pre-rotation center in converted integer coordinates, the same
             // point used for the forward rotation, so rotating back by the negated angle restores
@@ -1317,7 +1317,7 @@ namespace PlanFinderGH.Components
         }
 
         /// <summary>
-        /// Groups valid branches whose normalized geometry and both cluster preferences match; each
+        /// Groups valid branches whose normalized geometry and both cluster keys match; each
         /// edge carries the transform from the root's geometry to the member's. Invalid branches
         /// are filtered out here, so node payload Item2 is the original branch index, not the
         /// position in the filtered list.
@@ -1331,8 +1331,8 @@ namespace PlanFinderGH.Components
                     .Select(input => Tuple.Create(
                         input.Item1.InputGeometryFloat,
                         input.Item2,
-                        input.Item1.ClusterPreferenceA,
-                        input.Item1.ClusterPreferenceB))
+                        input.Item1.ClusterProgramKey,
+                        input.Item1.ClusterCountryKey))
                     .ToList()
             );
         }
