@@ -1986,11 +1986,11 @@ namespace PlanFinderGH.Components
         private Tuple<List<GHPlan>, string>[] ToBatchResult(
             Planning.Result[] results,
             RhinoUtils.Conversion[] conversions,
-            GH_Structure<GH_Curve> boundaryCurveTreeGH)
+            GH_Structure<GH_Curve> boundaryCurveTreeGh)
         {
-            var planResults = new Tuple<List<GHPlan>, string>[boundaryCurveTreeGH.PathCount];
+            var planResults = new Tuple<List<GHPlan>, string>[boundaryCurveTreeGh.PathCount];
 
-            for (var i = 0; i < boundaryCurveTreeGH.PathCount; i++)
+            for (var i = 0; i < boundaryCurveTreeGh.PathCount; i++)
             {
                 if (results[i] == null)
                 {
@@ -2002,7 +2002,7 @@ namespace PlanFinderGH.Components
                 var innerPlanResult = results[i].Plans ?? new List<Plan>();
                 var conversion = conversions[i];
 
-                var dataTreePath = boundaryCurveTreeGH.Paths[i];
+                var dataTreePath = boundaryCurveTreeGh.Paths[i];
 
                 if (innerPlanResult.Any() && conversion != null)
                 {
@@ -2038,7 +2038,7 @@ namespace PlanFinderGH.Components
         private void SetDataToOutput(
             IGH_DataAccess DA,
             Tuple<List<GHPlan>, string>[] planResult,
-            GH_Structure<GH_Curve> boundaryCurveTreeGH)
+            GH_Structure<GH_Curve> boundaryCurveTreeGh)
         {
             var resultTree = new DataTree<GHPlan>();
 
@@ -2055,7 +2055,7 @@ namespace PlanFinderGH.Components
                 // input. Their non-success feedback is shown as a remark.
                 if (plan.None())
                 {
-                    resultTree.EnsurePath(boundaryCurveTreeGH.Paths[i]);
+                    resultTree.EnsurePath(boundaryCurveTreeGh.Paths[i]);
 
                     if (planResult[i].Item2 != "Successful")
                     {
