@@ -330,8 +330,8 @@ namespace PlanFinderGH.Components
                 // tries needs 96 connections. Math.Max keeps a higher existing limit and
                 // guarantees at least 1 when no root is generated.
                 var maxConcurrentClusters = Math.Min(generationRootNodeIndexes.Length, MaxInFlightGenerationRequests);
-                var totalPossibleRequestsInFreeTrial = maxConcurrentClusters * tries;
-                var desiredConnectionLimit = Math.Max(1, totalPossibleRequestsInFreeTrial);
+                var totalPossibleRequests = maxConcurrentClusters * tries;
+                var desiredConnectionLimit = Math.Max(1, totalPossibleRequests);
                 ServicePointManager.DefaultConnectionLimit = Math.Max(ServicePointManager.DefaultConnectionLimit, desiredConnectionLimit);
 
                 var uniqueResults = new Planning.Result[generationRootNodeIndexes.Length];
@@ -719,19 +719,19 @@ namespace PlanFinderGH.Components
         /// </summary>
         private static double GetGeometryTolerance(UnitSystem unitSystem)
         {
-            const double rhinoIntegralTolerance = RhinoMath.ZeroTolerance;
+            const double rhinoZeroTolerance = RhinoMath.ZeroTolerance;
             var documentTolerance = RhinoDoc.ActiveDoc != null
                 ? RhinoDoc.ActiveDoc.ModelAbsoluteTolerance
                 : 0.0;
 
             if (RhinoDoc.ActiveDoc != null)
             {
-                return Math.Max(documentTolerance, rhinoIntegralTolerance);
+                return Math.Max(documentTolerance, rhinoZeroTolerance);
             }
 
-            if (RhinoUtils.Settings.rhinoScaleFactors.TryGetValue(unitSystem, out var unitScale) && unitScale > rhinoIntegralTolerance)
+            if (RhinoUtils.Settings.rhinoScaleFactors.TryGetValue(unitSystem, out var unitScale) && unitScale > rhinoZeroTolerance)
             {
-                return Math.Max(1.0 / unitScale, rhinoIntegralTolerance);
+                return Math.Max(1.0 / unitScale, rhinoZeroTolerance);
             }
 
             return 0.001;
