@@ -173,7 +173,7 @@ namespace PlanFinderGH.Components
             Params.Input[9].Optional = true;
             pManager.AddIntegerParameter("Country", "Co", "Country used for generation preferences", GH_ParamAccess.item, (int)Country.Germany);
             Params.Input[10].Optional = true;
-            AddCountryNamedValues((pManager[10] as Param_Integer));
+            AddCountryNamedValues(pManager[10] as Param_Integer);
         }
 
         protected override void RegisterOutputParams(GH_OutputParamManager pManager)
@@ -1086,11 +1086,10 @@ namespace PlanFinderGH.Components
 
         private static HttpClient CreateGenerateHttpClient()
         {
-            var client = new HttpClient
+            return new HttpClient
             {
                 Timeout = TimeSpan.FromSeconds(30)
             };
-            return client;
         }
         /// <summary>
         /// Only the first non-blank failure replaces the default; later failures are ignored
@@ -1322,7 +1321,7 @@ namespace PlanFinderGH.Components
         /// are filtered out here, so node payload Item2 is the original branch index, not the
         /// position in the filtered list.
         /// </summary>
-        private static global::Utils.Graph.DAG<Tuple<Planning.InputGeometryFloat, int, int, int>, EnrichedEdge<Geometry.Float.TransformFloat>> FindClusters(BranchGenerationInput[] branchInputs)
+        private static DAG<Tuple<Planning.InputGeometryFloat, int, int, int>, EnrichedEdge<Geometry.Float.TransformFloat>> FindClusters(BranchGenerationInput[] branchInputs)
         {
             return Planning.Cluster.ClusterInputs.Run(
                 branchInputs
